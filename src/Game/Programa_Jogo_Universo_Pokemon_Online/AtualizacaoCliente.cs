@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
 internal static class AtualizacaoCliente {
-    private const string Origem = "https://downloads.example/baixar/atualizacoes/";
+    private static string Origem => Environment.GetEnvironmentVariable("UNIVERSO_ATUALIZACOES") ?? "https://downloads.example/baixar/atualizacoes/";
     private const string VersaoLocal = ".universo-catalogo-854";
     private const string EmAndamento = ".universo-atualizacao-pendente";
     private const string VersaoAtlas = ".universo-pokedex-854";

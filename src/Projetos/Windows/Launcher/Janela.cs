@@ -105,7 +105,7 @@ internal sealed class Janela
         {
             Title = "Localizar a instalação do Universo Pokémon",
             FileName = "Cliente.exe",
-            Filter = "Instalação do jogo|Cliente.exe;UniversoPokemon.release",
+            Filter = "Instalação do jogo|Cliente.exe;" + ReparoCliente.Marcador,
             CheckFileExists = true,
             InitialDirectory = instalacao.Pasta ?? string.Empty
         };
@@ -115,8 +115,8 @@ internal sealed class Janela
         {
             string arquivo = System.IO.Path.GetFileName(selecionar.FileName);
             if (!arquivo.Equals("Cliente.exe", StringComparison.OrdinalIgnoreCase)
-                && !arquivo.Equals("UniversoPokemon.release", StringComparison.OrdinalIgnoreCase))
-                throw new InvalidOperationException("Escolha Cliente.exe ou UniversoPokemon.release.");
+                && !arquivo.Equals(ReparoCliente.Marcador, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidOperationException("Escolha Cliente.exe ou " + ReparoCliente.Marcador + ".");
 
             instalacao.Selecionar(System.IO.Path.GetDirectoryName(selecionar.FileName));
             AtualizarInstalacao();

@@ -1,0 +1,35 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+
+internal static class Pastas
+{
+   internal static string Nova()
+   {
+      string pasta = Path.Combine(Path.GetTempPath(), "universo-testes-" + Guid.NewGuid().ToString("N"));
+      Directory.CreateDirectory(pasta);
+      return pasta;
+   }
+
+   internal static string Gerenciada(string pasta)
+   {
+      Directory.CreateDirectory(pasta);
+      File.WriteAllText(Path.Combine(pasta, ReparoCliente.Marcador), "lornerio-windows-854");
+      return pasta;
+   }
+
+   internal static string Completa(string pasta)
+   {
+      Directory.CreateDirectory(Path.Combine(pasta, "data"));
+      Directory.CreateDirectory(Path.Combine(pasta, "modules"));
+      File.WriteAllText(Path.Combine(pasta, "init.lua"), "");
+      File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Cliente.exe"), Path.Combine(pasta, "Cliente.exe"));
+      return pasta;
+   }
+
+   internal static string Hash(byte[] dados)
+   {
+      using (SHA256 sha = SHA256.Create())
+         return BitConverter.ToString(sha.ComputeHash(dados)).Replace("-", String.Empty);
+   }
+}
