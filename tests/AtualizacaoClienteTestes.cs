@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using Xunit;
@@ -40,30 +39,19 @@ public sealed class AtualizacaoClienteTestes : IDisposable
 
    private static byte[] Texto(string texto) => Encoding.UTF8.GetBytes(texto);
 
-   // Publica um pacote com seu inventário e o manifesto que o anuncia; devolve o SHA-256 do pacote.
-   private string Publicar(string manifesto, long versao, string inventario, IDictionary<string, byte[]> arquivos,
-                           Func<string, string> linha, long atlas = 0, bool hashErrado = false)
+   // Publica um pacote com seu inventário e o manifesto que o anuncia.
+   private void Publicar(string manifesto, long versao, string inventario, IDictionary<string, byte[]> arquivos,
+                         Func<string, string> linha, long atlas = 0, bool hashErrado = false)
    {
-      byte[] pacote;
-      using (MemoryStream dados = new MemoryStream())
-      {
-         using (ZipArchive zip = new ZipArchive(dados, ZipArchiveMode.Create, true))
-         {
-            string lista = String.Join("\n", arquivos.Select(arquivo => Pastas.Hash(arquivo.Value) + "\t" + linha(arquivo.Key)));
-            foreach (KeyValuePair<string, byte[]> arquivo in arquivos.Prepend(new KeyValuePair<string, byte[]>(inventario, Texto(lista))))
-               using (Stream entrada = zip.CreateEntry(arquivo.Key).Open())
-                  entrada.Write(arquivo.Value, 0, arquivo.Value.Length);
-         }
-         pacote = dados.ToArray();
-      }
+      string lista = String.Join("\n", arquivos.Select(arquivo => Pastas.Hash(arquivo.Value) + "\t" + linha(arquivo.Key)));
+      byte[] pacote = Pastas.Zip(arquivos.Prepend(new KeyValuePair<string, byte[]>(inventario, Texto(lista))));
       string sha256 = (hashErrado ? Pastas.Hash(Texto("outro")) : Pastas.Hash(pacote)).ToLowerInvariant();
       File.WriteAllBytes(Path.Combine(publicados, sha256 + ".zip"), pacote);
       File.WriteAllText(Path.Combine(publicados, manifesto),
          $"{{\"versao\":{versao},\"tamanho\":{pacote.Length},\"sha256\":\"{sha256}\",\"atlas\":{atlas}}}");
-      return sha256;
    }
 
-   private string PublicarCatalogo(string manifesto, string[] nomes, bool hashErrado = false) =>
+   private void PublicarCatalogo(string manifesto, string[] nomes, bool hashErrado = false) =>
       Publicar(manifesto, 1, "arquivos.tsv", nomes.ToDictionary(nome => nome, nome => Texto("conteúdo de " + nome)),
                nome => nome, hashErrado: hashErrado);
 

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Security.Cryptography;
 
 internal static class Pastas
@@ -25,6 +27,18 @@ internal static class Pastas
       File.WriteAllText(Path.Combine(pasta, "init.lua"), "");
       File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Cliente.exe"), Path.Combine(pasta, "Cliente.exe"));
       return pasta;
+   }
+
+   internal static byte[] Zip(IEnumerable<KeyValuePair<string, byte[]>> arquivos)
+   {
+      using (MemoryStream dados = new MemoryStream())
+      {
+         using (ZipArchive zip = new ZipArchive(dados, ZipArchiveMode.Create, true))
+            foreach (KeyValuePair<string, byte[]> arquivo in arquivos)
+               using (Stream entrada = zip.CreateEntry(arquivo.Key).Open())
+                  entrada.Write(arquivo.Value, 0, arquivo.Value.Length);
+         return dados.ToArray();
+      }
    }
 
    internal static string Hash(byte[] dados)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
@@ -40,18 +41,10 @@ public sealed class ReparoClienteTestes : IDisposable
       string[] antes = Directory.GetFiles(jogo, "*", SearchOption.AllDirectories);
 
       byte[] novo = Encoding.UTF8.GetBytes("novo");
-      using (MemoryStream dados = new MemoryStream())
-      {
-         using (ZipArchive escrita = new ZipArchive(dados, ZipArchiveMode.Create, true))
-         {
-            using (Stream entrada = escrita.CreateEntry("data/novo.txt").Open()) entrada.Write(novo, 0, novo.Length);
-            using (Stream entrada = escrita.CreateEntry("init.lua").Open()) entrada.Write(novo, 0, novo.Length);
-         }
-         dados.Position = 0;
-         string manifesto = Pastas.Hash(novo) + "\tdata/novo.txt\n" + Pastas.Hash(Encoding.UTF8.GetBytes("outro")) + "\tinit.lua\n";
-         using (ZipArchive pacote = new ZipArchive(dados, ZipArchiveMode.Read))
-            Assert.Throws<InvalidDataException>(() => ReparoCliente.Aplicar(jogo, pacote, new StringReader(manifesto)));
-      }
+      byte[] zip = Pastas.Zip(new Dictionary<string, byte[]> { ["data/novo.txt"] = novo, ["init.lua"] = novo });
+      string manifesto = Pastas.Hash(novo) + "\tdata/novo.txt\n" + Pastas.Hash(Encoding.UTF8.GetBytes("outro")) + "\tinit.lua\n";
+      using (ZipArchive pacote = new ZipArchive(new MemoryStream(zip), ZipArchiveMode.Read))
+         Assert.Throws<InvalidDataException>(() => ReparoCliente.Aplicar(jogo, pacote, new StringReader(manifesto)));
 
       Assert.Equal(antes, Directory.GetFiles(jogo, "*", SearchOption.AllDirectories));
       Assert.Equal("original", File.ReadAllText(Path.Combine(jogo, "init.lua")));
