@@ -13,8 +13,8 @@ using System.Web.Script.Serialization;
 
 internal static class AtualizacaoCliente {
     private static string Origem => Environment.GetEnvironmentVariable("UNIVERSO_ATUALIZACOES") ?? "https://downloads.example/baixar/atualizacoes/";
-    private const string VersaoLocal = ".universo-catalogo-854";
-    private const string EmAndamento = ".universo-atualizacao-pendente";
+    private const string VersaoCatalogo = ".universo-catalogo-854";
+    private const string CatalogoPendente = ".universo-atualizacao-pendente";
     private const string VersaoAtlas = ".universo-pokedex-854";
     private const string AtlasPendente = ".universo-pokedex-pendente";
     private const string VersaoEdicao = ".universo-edicao-854";
@@ -37,14 +37,14 @@ internal static class AtualizacaoCliente {
     internal static bool Aplicar(string pasta) {
         if (!ReparoCliente.Gerenciado(pasta)) return false;
         PrepararHttps();
-        using (var reparo = ReparoCliente.ReservarPasta(pasta)) {
+        using (var trava = ReparoCliente.ReservarPasta(pasta)) {
             try {
                 string limpa = Path.GetFullPath(pasta);
-                bool atualizouPokedex = Atualizar(limpa);
+                bool atualizouCatalogo = Atualizar(limpa);
                 bool atualizouEdicao = AtualizarEdicao(limpa);
-                return atualizouPokedex || atualizouEdicao;
+                return atualizouCatalogo || atualizouEdicao;
             } finally {
-                reparo.ReleaseMutex();
+                trava.ReleaseMutex();
             }
         }
     }
@@ -52,8 +52,8 @@ internal static class AtualizacaoCliente {
     private static bool Atualizar(string pasta) {
         if ((File.GetAttributes(pasta) & FileAttributes.ReparsePoint) != 0)
             throw new IOException("Selecione a pasta real da instalação.");
-        string estado = Path.Combine(pasta, VersaoLocal);
-        string emAndamento = Path.Combine(pasta, EmAndamento);
+        string estado = Path.Combine(pasta, VersaoCatalogo);
+        string emAndamento = Path.Combine(pasta, CatalogoPendente);
         string estadoAtlas = Path.Combine(pasta, VersaoAtlas);
         string atlasPendente = Path.Combine(pasta, AtlasPendente);
         string[] estados = new[] { estado, emAndamento, estadoAtlas, atlasPendente };
@@ -82,9 +82,9 @@ internal static class AtualizacaoCliente {
         string[] arquivosAlvo = usarPokedex ? ArquivosAtlas : Arquivos;
         long local = 0;
         if (File.Exists(arquivoEstado)) long.TryParse(File.ReadAllText(arquivoEstado), out local);
-        bool faltando = arquivosAlvo.All(nome =>
+        bool presentes = arquivosAlvo.All(nome =>
             File.Exists(Path.Combine(pasta, nome)));
-        if (!File.Exists(atlasPendente) && !File.Exists(emAndamento) && faltando &&
+        if (!File.Exists(atlasPendente) && !File.Exists(emAndamento) && presentes &&
                 local >= release.versao) return false;
         AplicarPacote(pasta, arquivoEstado, arquivoPendente, release,
             pacote => ConferirArquivos(pacote, arquivosAlvo));

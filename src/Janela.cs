@@ -19,7 +19,7 @@ internal sealed class Janela
     private readonly TextBlock detalhe;
     private readonly Ellipse indicador;
     private Process? cliente;
-    private bool verificando;
+    private bool ocupado;
 
     internal Janela(Instalacao instalacao)
     {
@@ -54,7 +54,7 @@ internal sealed class Janela
         verificar.Click += async (_, _) => await Verificar();
         reparar.Click += async (_, _) => await Reparar();
         jogar.Click += async (_, _) => await Jogar();
-        Window.Closing += (_, evento) => evento.Cancel = verificando;
+        Window.Closing += (_, evento) => evento.Cancel = ocupado;
         Window.Closed += (_, _) => cliente?.Dispose();
         AtualizarInstalacao();
     }
@@ -87,7 +87,7 @@ internal sealed class Janela
     {
         bool completa = Instalacao.Completa(instalacao.Pasta);
         bool gerenciada = ReparoCliente.Gerenciado(instalacao.Pasta);
-        bool disponivel = cliente == null && !verificando;
+        bool disponivel = cliente == null && !ocupado;
         jogar.IsEnabled = completa && disponivel;
         verificar.IsEnabled = completa && disponivel;
         reparar.IsEnabled = gerenciada && disponivel;
@@ -130,13 +130,13 @@ internal sealed class Janela
 
     private async System.Threading.Tasks.Task Reparar()
     {
-        verificando = true;
+        ocupado = true;
         AtualizarInstalacao();
         Status("Reparo local em andamento", "Verificando os arquivos essenciais da edição 8.54.");
         try
         {
             int restaurados = await System.Threading.Tasks.Task.Run(() => ReparoCliente.Restaurar(instalacao.Pasta));
-            verificando = false;
+            ocupado = false;
             AtualizarInstalacao();
             string resultado = restaurados == 0
                 ? "Os arquivos essenciais conferem com a versão de referência."
@@ -148,7 +148,7 @@ internal sealed class Janela
             (erro is System.IO.IOException or UnauthorizedAccessException
              or InvalidOperationException or System.IO.InvalidDataException)
         {
-            verificando = false;
+            ocupado = false;
             AtualizarInstalacao();
             Status("Reparo interrompido", erro.Message, true);
         }
@@ -173,13 +173,13 @@ internal sealed class Janela
 
     private async System.Threading.Tasks.Task Verificar()
     {
-        verificando = true;
+        ocupado = true;
         AtualizarInstalacao();
         Status("Verificando o executável", "Comparando o SHA-256 com o cliente 8.54 do projeto.");
         try
         {
             bool correto = await System.Threading.Tasks.Task.Run(() => Instalacao.ConferirExecutavel(instalacao.Pasta));
-            verificando = false;
+            ocupado = false;
             AtualizarInstalacao();
             if (correto) Status("Executável verificado", "Identidade do Cliente.exe 8.54 confirmada.");
             else Status("Executável diferente da referência", "Confira a versão de Cliente.exe na pasta selecionada.", true);
@@ -187,7 +187,7 @@ internal sealed class Janela
         catch (Exception erro) when
             (erro is System.IO.IOException or UnauthorizedAccessException)
         {
-            verificando = false;
+            ocupado = false;
             AtualizarInstalacao();
             Status("Verificação interrompida", erro.Message, true);
         }
@@ -195,15 +195,15 @@ internal sealed class Janela
 
     private async System.Threading.Tasks.Task Jogar()
     {
-        if (cliente != null || verificando) return;
-        verificando = true;
+        if (cliente != null || ocupado) return;
+        ocupado = true;
         AtualizarInstalacao();
         Status("Conferindo atualização", "Verificando a versão publicada para o cliente 8.54.");
         try
         {
             bool atualizado = await System.Threading.Tasks.Task.Run(() => AtualizacaoCliente.Aplicar(instalacao.Pasta));
             cliente = Instalacao.Iniciar(instalacao.Pasta);
-            verificando = false;
+            ocupado = false;
             AtualizarInstalacao();
             Status("Jogo aberto", atualizado ? "Catálogo 8.54 atualizado pelo launcher." : "Cliente 8.54 · Windows");
             Process processo = cliente;
@@ -218,7 +218,7 @@ internal sealed class Janela
         }
         catch (Exception erro)
         {
-            verificando = false;
+            ocupado = false;
             AtualizarInstalacao();
             if (!(erro is System.IO.IOException or System.ComponentModel.Win32Exception
                   or InvalidOperationException or UnauthorizedAccessException or System.IO.InvalidDataException
