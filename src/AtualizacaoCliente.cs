@@ -93,9 +93,8 @@ internal static class AtualizacaoCliente {
     }
 
     private static bool AtualizarEdicao(string pasta) {
-        string limpa = pasta;
-        string estado = ReparoCliente.Destino(limpa, VersaoEdicao);
-        string pendente = ReparoCliente.Destino(limpa, EdicaoPendente);
+        string estado = ReparoCliente.Destino(pasta, VersaoEdicao);
+        string pendente = ReparoCliente.Destino(pasta, EdicaoPendente);
         Manifesto release;
         try {
             release = LerManifesto("manifesto-integrado.json");
@@ -112,7 +111,7 @@ internal static class AtualizacaoCliente {
         }
         if (release.atlas <= 0 || release.tamanho > 16777216) throw new
             InvalidDataException("Manifesto da edição Windows inválido.");
-        string atlas = Path.Combine(limpa, VersaoAtlas);
+        string atlas = Path.Combine(pasta, VersaoAtlas);
         long versaoAtlas = 0;
         if (!File.Exists(atlas) || !long.TryParse(File.ReadAllText(atlas), out versaoAtlas) ||
                 versaoAtlas < release.atlas) {
@@ -123,8 +122,8 @@ internal static class AtualizacaoCliente {
         if (!File.Exists(pendente) && File.Exists(estado) &&
                 long.TryParse(File.ReadAllText(estado), out long local) &&
                 local >= release.versao) return false;
-        AplicarPacote(limpa, estado, pendente, release,
-            pacote => ConferirEdicao(limpa, pacote));
+        AplicarPacote(pasta, estado, pendente, release,
+            pacote => ConferirEdicao(pasta, pacote));
         return true;
     }
 

@@ -27,13 +27,13 @@ internal sealed class Janela
 
         Assembly assembly = Assembly.GetExecutingAssembly();
 
-        using (System.IO.Stream? acervo = assembly.GetManifestResourceStream("Janela.xaml")!)
+        using (System.IO.Stream acervo = assembly.GetManifestResourceStream("Janela.xaml")!)
             Window = (Window)System.Windows.Markup.XamlReader.Load(acervo);
 
         Elemento<Image>("Floresta").Source = CarregarImagem(assembly, "Floresta.png");
         Window.Icon = CarregarImagem(assembly, "Icone.png");
 
-        using (System.IO.Stream? acervoMarca = assembly.GetManifestResourceStream("Marca.xaml")!)
+        using (System.IO.Stream acervoMarca = assembly.GetManifestResourceStream("Marca.xaml")!)
             Elemento<Image>("Marca").Source = (DrawingImage)System.Windows.Markup.XamlReader.Load(acervoMarca);
 
         Novidades novidades = new(Elemento<ItemsControl>("Noticias"), Elemento<Button>("AtualizarNoticias"), Elemento<TextBlock>("EstadoNoticias"), assembly);

@@ -47,8 +47,7 @@ internal sealed class Novidades {
                 pedido.Headers.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true };
                 using (var resposta = await http.SendAsync(pedido)) {
                     resposta.EnsureSuccessStatusCode();
-                    IList<Noticia> conteudo = Ler(await resposta.Content.ReadAsStringAsync());
-                    lista.ItemsSource = conteudo;
+                    lista.ItemsSource = Ler(await resposta.Content.ReadAsStringAsync());
                     ultimaAtualizacao = DateTime.Now;
                 }
             }
